@@ -1,0 +1,9 @@
+using System;
+
+namespace GalnoDex.Net.Adapter
+{
+    interface IRuntimeConnectionMaintainer
+    {
+        void Start(Action openComms, Action closeComms, Action cleanupComms, int connectionTimeoutMs = 10000);
+    }
+}

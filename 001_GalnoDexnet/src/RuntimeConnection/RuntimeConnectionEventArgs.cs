@@ -1,0 +1,7 @@
+namespace GalnoDex.Net.Adapter;
+
+public class RuntimeConnectionFailedEventArgs : EventArgs
+{
+	public RuntimeConnectionFailedEventArgs()
+	{}
+}
