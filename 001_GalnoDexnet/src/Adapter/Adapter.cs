@@ -193,7 +193,7 @@ namespace GalnoDex.Net.Adapter
                 RemoveErrorCallback(correlationId);
             }
 
-            ThreadPool.QueueUserWorkItem(delegate { callback.Callback?.Invoke(new Ack(payload, callback.Source)); });
+            ThreadPool.QueueUserWorkItem(delegate { callback?.Callback?.Invoke(new Ack(payload, callback.Source)); });
         }
 
         internal void RemoveErrorCallback(long correlationId)

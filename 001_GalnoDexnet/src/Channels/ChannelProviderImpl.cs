@@ -187,7 +187,7 @@ namespace GalnoDex.Net.Adapter.Channels
 
         public Task DispatchAsync<T>(ChannelEndpoint targetChannel, string topic, T payload)
         {
-            return SendAsync(targetChannel, ProviderEndpoint, topic, payload);
+            return SendAsync<object>(targetChannel, ProviderEndpoint, topic, payload);
         }
     }
 }

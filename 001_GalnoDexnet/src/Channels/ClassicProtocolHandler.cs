@@ -16,6 +16,11 @@ namespace GalnoDex.Net.Adapter.Channels
 
         internal override ProtocolType HandlerProtocolType => ProtocolType.Classic;
 
+        // Classic handlers have no offer or answer of their own: the runtime's acknowledgement connects them.
+        internal override void CreateOffer() { }
+
+        internal override void CreateAnswer() { }
+
         internal override Task AcceptOfferAsync(JsonNode offer)
         {
             return Task.CompletedTask;

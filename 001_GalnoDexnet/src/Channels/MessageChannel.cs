@@ -41,7 +41,9 @@ namespace GalnoDex.Net.Adapter.Channels
 
         internal MessageChannel(IChannels channels, IAdapterFactory adapterFactory, MessageChannel provider)
         {
+            Channels = channels;
             this.adapterFactory = adapterFactory;
+            runtimeAPIMessaging = adapterFactory.GetInstance<IRuntimeAPIMessaging>();
             this.ProviderEndpoint = provider.ProviderEndpoint;
             this.subscriptions = new Dictionary<string, ChannelSubscripton>(provider.subscriptions);
             this.ChannelName = ProviderEndpoint.ChannelName;
@@ -232,7 +234,7 @@ namespace GalnoDex.Net.Adapter.Channels
                 {
                     Logger.Debug("Error clearing error_callback map within send-channel", e);
                 }
-            }));
+            }), null);
             return tsc.Task;
         }
 

@@ -1,6 +1,6 @@
 namespace GalnoDex.Net.Adapter
 {
-    internal struct ListenerSourcePair : ICallbackSourcePair<AckCallback>
+    internal class ListenerSourcePair : ICallbackSourcePair<AckCallback>
     {
         public AckCallback Callback { get; private set; }
         public object Source { get; private set; }

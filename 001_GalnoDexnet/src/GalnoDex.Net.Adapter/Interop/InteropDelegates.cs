@@ -1,0 +1,6 @@
+namespace GalnoDex.Net.Adapter.Interop
+{
+    public delegate void ContextHandler(Context context);
+
+    public delegate void IntentHandler(Intent intent);
+}

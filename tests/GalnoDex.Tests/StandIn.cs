@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using GalnoDex.Net.Adapter;
+
+namespace GalnoDex.Tests;
+
+/// <summary>
+/// A stand-in program from stubs/, started from the test's output folder on 127.0.0.1 and stopped on Dispose.
+/// It prints the port it listens on.
+/// </summary>
+sealed class StandIn : IDisposable
+{
+	private readonly Process process;
+
+	private StandIn(string assembly, Regex ready, string[] args, Dictionary<string, string>? environment = null)
+	{
+		var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+		startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly));
+		args.ToList().ForEach(startInfo.ArgumentList.Add);
+		foreach (var (name, value) in environment ?? new()) startInfo.Environment[name] = value;
+		process = Process.Start(startInfo)!;
+		var portFound = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+		process.OutputDataReceived += (_, e) =>
+		{
+			if (e.Data == null) portFound.TrySetException(new InvalidOperationException($"{assembly} exited"));
+			else if (ready.Match(e.Data) is { Success: true } match) portFound.TrySetResult(int.Parse(match.Groups[1].Value));
+		};
+		process.BeginOutputReadLine();
+		Port = portFound.Task.WaitAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
+	}
+
+	public int Port { get; }
+
+	public static StandIn Runtime() => new("GalnoDex.Runtime.dll", new Regex(@"listening on ws://127\.0\.0\.1:(\d+)/"), new[] { "0" });
+
+	public static StandIn Start(string assembly, Regex ready, string[] args, Dictionary<string, string>? environment = null) =>
+		new(assembly, ready, args, environment);
+
+	/// <summary>Connects an adapter to this runtime stand-in as a caller does, on its known port.</summary>
+	public async Task<IRuntime> ConnectAsync(string uuid)
+	{
+		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(new RuntimeOptions
+		{
+			Port = Port,
+			UUID = uuid,
+			RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
+			PortDiscoveryMode = PortDiscoveryMode.None
+		});
+		await runtime.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(20));
+		return runtime;
+	}
+
+	public void Dispose()
+	{
+		if (!process.HasExited) process.Kill(true);
+		process.WaitForExit(5000);
+		process.Dispose();
+	}
+}
+
+static class TaskExtensions
+{
+	public static Task<T> Within<T>(this Task<T> task) => task.WaitAsync(TimeSpan.FromSeconds(20));
+
+	public static Task Within(this Task task) => task.WaitAsync(TimeSpan.FromSeconds(20));
+}
