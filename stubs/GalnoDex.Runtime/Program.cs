@@ -307,7 +307,7 @@ namespace GalnoDex.Runtime
                     await AckAsync(connection, id);
                     foreach (var receiver in receivers)
                     {
-                        var message = new JsonObject { ["sourceUuid"] = connection.Uuid, ["destinationUuid"] = receiver.Uuid, ["topic"] = topic };
+                        var message = new JsonObject { ["sourceUuid"] = connection.Uuid, ["sourceWindowName"] = connection.Uuid, ["destinationUuid"] = receiver.Uuid, ["topic"] = topic };
                         if (payload["messageString"] is { } messageString) message["messageString"] = messageString.DeepClone();
                         else message["message"] = payload["message"]?.DeepClone();
                         await SendAsync(receiver, "process-message", message);
