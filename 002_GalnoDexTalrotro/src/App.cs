@@ -74,4 +74,46 @@ namespace GalnoDex.Talrotro
                 $"PreAuthenticate: {PreAuthenticate}";
         }
     }
+
+    internal class App
+    {
+        private const string Usage = "Usage: GalnoDex.Talrotro <ownerUuid> <licenseKey> <port> <securityRealm> <channelName>";
+
+        /// <summary>
+        /// Started by a desktop app in the runtime: connects back to the runtime on the port, serves the channel,
+        /// and stays up until the runtime connection closes.
+        /// </summary>
+        public static async Task<int> Main(string[] args)
+        {
+            if (args.Length != 5 || !int.TryParse(args[2], out var port) || port <= 0)
+            {
+                Console.Error.WriteLine(Usage);
+                return 1;
+            }
+
+            var config = new ConfigurationBuilder()
+                .SetBasePath(AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json", optional: true)
+                .AddEnvironmentVariables()
+                .Build();
+            var proxySettings = ProxySettings.FromConfiguration(config);
+            var remoteEndPoint = config["TerminalConnect:RemoteEndPoint"];
+            Helper.LogToDebug($"Proxy settings: {proxySettings}", Models.LogLevel.Info);
+
+            var channelManager = new ChannelManager(proxySettings, string.IsNullOrEmpty(remoteEndPoint) ? null : new Uri(remoteEndPoint));
+            try
+            {
+                await channelManager.Connect(args[0], args[1], port, args[3], args[4]);
+            }
+            catch (Exception e)
+            {
+                Helper.LogToDebug(Helper.GetFullExceptionMessage(e), Models.LogLevel.Error);
+                return 2;
+            }
+
+            await channelManager.RuntimeClosed;
+            Helper.LogToDebug("The runtime connection closed", Models.LogLevel.Info);
+            return 0;
+        }
+    }
 }

@@ -93,14 +93,15 @@ namespace GalnoDex.Runtime
             lock (gate) connections.Add(connection);
             var buffer = new byte[8192];
             var message = new MemoryStream();
+            using var stopRegistration = stopping.Register(() => _ = CloseOutputAsync(connection));
             try
             {
-                while (!stopping.IsCancellationRequested)
+                while (true)
                 {
-                    var result = await socket.ReceiveAsync(buffer, stopping);
+                    var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "closed", CancellationToken.None);
+                        if (socket.State == WebSocketState.CloseReceived) await CloseOutputAsync(connection);
                         break;
                     }
                     message.Write(buffer, 0, result.Count);
@@ -113,16 +114,32 @@ namespace GalnoDex.Runtime
                     }
                 }
             }
-            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
+            catch (WebSocketException)
             {
             }
             finally
             {
                 await CloseAsync(connection);
-                if (stopping.IsCancellationRequested && socket.State == WebSocketState.Open)
+            }
+        }
+
+        // The runtime is stopping: its connections are closed with a close frame, so the adapters see it go.
+        static async Task CloseOutputAsync(Connection connection)
+        {
+            await connection.SendLock.WaitAsync();
+            try
+            {
+                if (connection.Socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
                 {
-                    await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "runtime stopping", CancellationToken.None);
+                    await connection.Socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "runtime stopping", CancellationToken.None);
                 }
+            }
+            catch (WebSocketException)
+            {
+            }
+            finally
+            {
+                connection.SendLock.Release();
             }
         }
 

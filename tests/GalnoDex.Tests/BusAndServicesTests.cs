@@ -34,7 +34,7 @@ public class BusAndServicesTests : IDisposable
 		a.Subscribe("quotes", handler);
 		a.Subscribe("bus-b", "orders", handler);
 		await Until(() => subscribed.Count == 2);
-		Assert.Equal(new[] { "bus-a quotes", "bus-a orders" }, subscribed);
+		Assert.Equal(new[] { "bus-a orders", "bus-a quotes" }, subscribed.Order());
 
 		b.Publish("quotes", new { price = 10 });
 		b.Publish("quotes", "closed");

@@ -11,6 +11,7 @@ namespace GalnoDex.Tests;
 sealed class StandIn : IDisposable
 {
 	private readonly Process process;
+	private bool disposed;
 
 	private StandIn(string assembly, Regex ready, string[] args, Dictionary<string, string>? environment = null)
 	{
@@ -52,6 +53,8 @@ sealed class StandIn : IDisposable
 
 	public void Dispose()
 	{
+		if (disposed) return;
+		disposed = true;
 		if (!process.HasExited) process.Kill(true);
 		process.WaitForExit(5000);
 		process.Dispose();

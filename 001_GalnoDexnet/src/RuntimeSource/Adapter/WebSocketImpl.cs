@@ -25,7 +25,7 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
 
     public WebSocketState State => this.websocket.State;
 
-    public bool IsClosed => this.websocket.State == WebSocketState.Closed;
+    public bool IsClosed => this.websocket.State is WebSocketState.Closed or WebSocketState.Aborted;
 
     #endregion
     
@@ -214,6 +214,13 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
                 catch (AggregateException e) when (e.InnerException is TaskCanceledException)
                 {
                     // Expected on closing application. The only way to end the task is to cancel the token so we catch the exception
+                    break;
+                }
+                catch (AggregateException e) when (e.InnerException is WebSocketException)
+                {
+                    Logger.Debug($"WebSocketImpl: Socket failed during ReceiveAsync - {e.InnerException.Message}");
+                    this.tokenSource.Cancel();
+                    this.ExecuteInContext(() => this.Closed?.Invoke(this, EventArgs.Empty));
                     break;
                 }
             } while (!endOfMessage);

@@ -53,6 +53,16 @@ class ConnectRequest
 }
 
 [TsInterface(AutoI = false)]
+class CreateSubscriptionRequest
+{
+    [JsonPropertyName("query")]
+    public string Query { get; set; }
+
+    [JsonPropertyName("service")]
+    public TerminalConnectService? Service { get; set; }
+}
+
+[TsInterface(AutoI = false)]
 class CreateSubscriptionResponse
 {
     [JsonPropertyName("subscriptionId")]
@@ -70,6 +80,16 @@ class ErrorResponseInformation
 
     [JsonPropertyName("stackTrace")]
     public string StackTrace { get; set; }
+}
+
+[TsInterface(AutoI = false)]
+class ExecuteRequestRequest
+{
+    [JsonPropertyName("query")]
+    public string Query { get; set; }
+
+    [JsonPropertyName("service")]
+    public TerminalConnectService? Service { get; set; }
 }
 
 [TsInterface(AutoI = false)]

@@ -55,11 +55,16 @@ internal class RemoteTerminalConnectService : BaseTerminalConnectService
 
     protected override bool UseWebSocket => false;
 
+    /// <summary>
+    /// The remote service's address; the TerminalConnect:RemoteEndPoint setting replaces it.
+    /// </summary>
+    public System.Uri EndPoint { get; init; } = new("https://graph.talrotro.com/tconnect/user");
+
     public override List<System.Uri> GetEndPointUris()
     {
         var endpointUris = new List<System.Uri>
         {
-            new("https://graph.talrotro.com/tconnect/user")
+            EndPoint
         };
 
         return endpointUris;

@@ -6,6 +6,11 @@ internal class TerminalConnectHttpMessageHandler : DelegatingHandler
 {
     private readonly Func<Task<string>> GetBearerToken;
 
+    public TerminalConnectHttpMessageHandler(Func<Task<string>> getBearerToken)
+    {
+        GetBearerToken = getBearerToken;
+    }
+
     private static async Task<HttpRequestMessage> CloneHttpRequestMessage(HttpRequestMessage request)
     {
         var clone = new HttpRequestMessage(request.Method, request.RequestUri)
