@@ -37,6 +37,8 @@ Console.WriteLine($"GalnoDex runtime stand-in listening on ws://127.0.0.1:{port}
 
 if (Option("runtime-information-channel-v6") is { } pipeName)
 {
+    // Launched for an adapter through the RVM: like the runtime, it goes when its last connection has gone.
+    router.Emptied += () => app.Lifetime.StopApplication();
     var version = Option("version") ?? "stand-in";
     var report = new JsonObject { ["port"] = port, ["version"] = version, ["requestedVersion"] = version, ["securityRealm"] = Option("security-realm") };
     using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
@@ -86,6 +88,9 @@ namespace GalnoDex.Runtime
         readonly Dictionary<string, Client> clients = new();
         readonly Dictionary<string, Relay> relays = new();
         readonly Dictionary<string, (string Token, string File)> tokens = new();
+
+        /// <summary>Raised when the last connection has closed.</summary>
+        public event Action? Emptied;
 
         public async Task ServeAsync(WebSocket socket, CancellationToken stopping)
         {
@@ -414,6 +419,9 @@ namespace GalnoDex.Runtime
             foreach (var channel in destroyed) await ChannelEventAsync("disconnected", channel, null);
             foreach (var subscription in connection.Subscriptions.ToList()) await SubscriberChangedAsync(connection, subscription, "subscriber-removed");
             if (connection.Uuid != null) Console.WriteLine($"{connection.Uuid} disconnected");
+            bool empty;
+            lock (gate) empty = connections.Count == 0;
+            if (empty) Emptied?.Invoke();
         }
 
         Task AckAsync(Connection connection, long id, JsonNode? data = null) =>

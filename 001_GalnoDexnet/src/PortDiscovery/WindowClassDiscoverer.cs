@@ -19,6 +19,7 @@ namespace GalnoDex.Net.Adapter.PortDiscovery
 
         public void DiscoverRuntime()
         {
+            // No window is made: the runtime's report reaches the adapter through NamedPipeDiscoverer on every system.
         }
     }
 }
