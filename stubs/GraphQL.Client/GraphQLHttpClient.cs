@@ -197,10 +197,7 @@ namespace GraphQL.Client.Http
             finally
             {
                 acknowledged?.TrySetException(new WebSocketException("The WebSocket connection closed"));
-                foreach (var id in streams.Keys)
-                {
-                    if (streams.TryRemove(id, out var stream)) stream.OnCompleted();
-                }
+                CompleteStreams();
                 if (!disposed.IsCancellationRequested) connectionState.OnNext(GraphQLWebsocketConnectionState.Disconnected);
             }
         }
@@ -233,6 +230,14 @@ namespace GraphQL.Client.Http
             }
         }
 
+        private void CompleteStreams()
+        {
+            foreach (var id in streams.Keys)
+            {
+                if (streams.TryRemove(id, out var stream)) stream.OnCompleted();
+            }
+        }
+
         public void Dispose()
         {
             if (disposed.IsCancellationRequested)
@@ -251,10 +256,7 @@ namespace GraphQL.Client.Http
                 // The socket is aborted below either way.
             }
             disposed.Cancel();
-            foreach (var id in streams.Keys)
-            {
-                if (streams.TryRemove(id, out var stream)) stream.OnCompleted();
-            }
+            CompleteStreams();
             socket?.Abort();
             socket?.Dispose();
             connectionState.OnNext(GraphQLWebsocketConnectionState.Disconnected);

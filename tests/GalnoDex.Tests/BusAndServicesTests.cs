@@ -12,12 +12,6 @@ public class BusAndServicesTests : IDisposable
 {
 	private readonly StandIn standIn = StandIn.Runtime();
 
-	private static async Task Until(Func<bool> condition)
-	{
-		for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-		Assert.True(condition());
-	}
-
 	[Fact]
 	public async Task SubscribersGetWhatIsPublishedUntilTheyUnsubscribe()
 	{
@@ -33,23 +27,23 @@ public class BusAndServicesTests : IDisposable
 
 		a.Subscribe("quotes", handler);
 		a.Subscribe("bus-b", "orders", handler);
-		await Until(() => subscribed.Count == 2);
+		await TaskExtensions.Until(() => subscribed.Count == 2);
 		Assert.Equal(new[] { "bus-a orders", "bus-a quotes" }, subscribed.Order());
 
 		b.Publish("quotes", new { price = 10 });
 		b.Publish("quotes", "closed");
 		b.Publish("orders", new { price = 20 });
-		await Until(() => received.Count == 3);
+		await TaskExtensions.Until(() => received.Count == 3);
 		Assert.Contains("bus-b quotes 10", received);
 		Assert.Contains("bus-b quotes closed", received);
 		Assert.Contains("bus-b orders 20", received);
 
 		a.Unsubscribe("quotes", handler);
-		await Until(() => unsubscribed.Count == 1);
+		await TaskExtensions.Until(() => unsubscribed.Count == 1);
 		Assert.Equal("bus-a quotes", unsubscribed.Single());
 		b.Publish("quotes", "ignored");
 		b.Publish("orders", new { price = 30 });
-		await Until(() => received.Count == 4);
+		await TaskExtensions.Until(() => received.Count == 4);
 		await Task.Delay(300);
 		Assert.Equal("bus-b orders 30", received.Last());
 		Assert.DoesNotContain("bus-b quotes ignored", received);
@@ -67,7 +61,7 @@ public class BusAndServicesTests : IDisposable
 
 		c.Publish("orders", "not from b");
 		c.Publish("news", "from c");
-		await Until(() => received.Count >= 1);
+		await TaskExtensions.Until(() => received.Count >= 1);
 		await Task.Delay(300);
 		Assert.Equal(new[] { "filter-c news" }, received);
 	}

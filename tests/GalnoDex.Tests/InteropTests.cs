@@ -11,12 +11,6 @@ public class InteropTests : IDisposable
 
 	private static Context Instrument(string ticker) => new() { Type = "fdc3.instrument", Id = new() { ["ticker"] = ticker } };
 
-	private static async Task Until(Func<bool> condition)
-	{
-		for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-		Assert.True(condition());
-	}
-
 	private async Task<(IInteropClient, IInteropClient)> StartAsync(string broker)
 	{
 		await (await standIn.ConnectAsync($"{broker}-broker")).GetService<IInterop>().CreateAsync(broker).Within();
@@ -40,7 +34,7 @@ public class InteropTests : IDisposable
 		await first.JoinContextGroupAsync("green").Within();
 		await second.JoinContextGroupAsync("green").Within();
 		await second.SetContextAsync(Instrument("AAPL")).Within();
-		await Until(() => received.Count == 2);
+		await TaskExtensions.Until(() => received.Count == 2);
 		Assert.Equal(new[] { "any fdc3.instrument AAPL", "instrument AAPL" }, received.Order());
 		Assert.Equal(2, (await second.GetAllClientsInContextGroupAsync("green").Within()).Length);
 
@@ -51,7 +45,7 @@ public class InteropTests : IDisposable
 
 		await first.RemoveContextHandlerAsync(any).Within();
 		await first.JoinContextGroupAsync("green").Within();
-		await Until(() => received.Count == 3);
+		await TaskExtensions.Until(() => received.Count == 3);
 		Assert.Equal("instrument MSFT", received.Last());
 	}
 
@@ -76,7 +70,7 @@ public class InteropTests : IDisposable
 		Assert.Empty(await second.GetAllClientsInContextGroupAsync("orange").Within());
 
 		await first.JoinContextGroupAsync("orange").Within();
-		await Until(() => received.Count == 1);
+		await TaskExtensions.Until(() => received.Count == 1);
 		await Task.Delay(300);
 		Assert.Equal(new[] { "any fdc3.contact" }, received);
 	}

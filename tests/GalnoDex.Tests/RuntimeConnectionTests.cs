@@ -10,13 +10,7 @@ public class RuntimeConnectionTests : IDisposable
 	[Fact]
 	public async Task ConnectsAndDisconnectsThroughTheFactory()
 	{
-		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(new RuntimeOptions
-		{
-			Port = standIn.Port,
-			UUID = "l1-caller",
-			RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
-			PortDiscoveryMode = PortDiscoveryMode.None
-		});
+		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(StandIn.KnownPort(standIn.Port, "l1-caller"));
 		var connected = new TaskCompletionSource();
 		var disconnected = new TaskCompletionSource();
 		runtime.Connected += (_, _) => connected.TrySetResult();
@@ -36,13 +30,7 @@ public class RuntimeConnectionTests : IDisposable
 	public async Task RefusedAuthorizationIsReported()
 	{
 		await standIn.ConnectAsync("taken");
-		var second = RuntimeFactory.Instance.GetRuntimeInstance(new RuntimeOptions
-		{
-			Port = standIn.Port,
-			UUID = "taken",
-			RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
-			PortDiscoveryMode = PortDiscoveryMode.None
-		});
+		var second = RuntimeFactory.Instance.GetRuntimeInstance(StandIn.KnownPort(standIn.Port, "taken"));
 		var error = await Assert.ThrowsAsync<InvalidOperationException>(() => second.ConnectAsync().Within());
 		Assert.Contains("already connected", error.Message);
 		Assert.False(second.IsConnected);
@@ -55,14 +43,9 @@ public class RuntimeConnectionTests : IDisposable
 		listener.Start();
 		var freePort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
 		listener.Stop();
-		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(new RuntimeOptions
-		{
-			Port = freePort,
-			UUID = "nobody-home",
-			RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
-			PortDiscoveryMode = PortDiscoveryMode.None,
-			RuntimeConnectTimeout = 3000
-		});
+		var options = StandIn.KnownPort(freePort, "nobody-home");
+		options.RuntimeConnectTimeout = 3000;
+		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(options);
 		await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(6)));
 		Assert.False(runtime.IsConnected);
 	}

@@ -37,16 +37,19 @@ sealed class StandIn : IDisposable
 	public static StandIn Start(string assembly, Regex ready, string[] args, Dictionary<string, string>? environment = null) =>
 		new(assembly, ready, args, environment);
 
+	/// <summary>The options of a caller that connects to a runtime on a known port.</summary>
+	public static RuntimeOptions KnownPort(int port, string uuid) => new()
+	{
+		Port = port,
+		UUID = uuid,
+		RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
+		PortDiscoveryMode = PortDiscoveryMode.None
+	};
+
 	/// <summary>Connects an adapter to this runtime stand-in as a caller does, on its known port.</summary>
 	public async Task<IRuntime> ConnectAsync(string uuid)
 	{
-		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(new RuntimeOptions
-		{
-			Port = Port,
-			UUID = uuid,
-			RuntimeConnectOptions = RuntimeConnectOptions.DirectLaunch | RuntimeConnectOptions.UseExternal,
-			PortDiscoveryMode = PortDiscoveryMode.None
-		});
+		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(KnownPort(Port, uuid));
 		await runtime.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(20));
 		return runtime;
 	}
@@ -66,4 +69,11 @@ static class TaskExtensions
 	public static Task<T> Within<T>(this Task<T> task) => task.WaitAsync(TimeSpan.FromSeconds(20));
 
 	public static Task Within(this Task task) => task.WaitAsync(TimeSpan.FromSeconds(20));
+
+	/// <summary>Waits, a few seconds at most, until the condition holds.</summary>
+	public static async Task Until(Func<bool> condition)
+	{
+		for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
+		Assert.True(condition());
+	}
 }

@@ -50,12 +50,6 @@ public class TalrotroTests : IDisposable
 		return (string)response["error"]!["message"]!;
 	}
 
-	private static async Task Until(Func<bool> condition)
-	{
-		for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-		Assert.True(condition());
-	}
-
 	[Fact]
 	public async Task ServesTheChannelUntilTheRuntimeGoes()
 	{
@@ -108,7 +102,7 @@ public class TalrotroTests : IDisposable
 		Assert.Contains("does not support subscriptions", Error(await Send("CreateSubscription", new { service = "Remote", query = "subscription { counter(start: 1, step: 1) }" })));
 
 		var id = (string?)Data(await Send("CreateSubscription", new { service = "Local", query = "subscription { counter(start: 10, step: 5) }" }))!["subscriptionId"];
-		await Until(() => subscriptionEvents.Count >= 3);
+		await TaskExtensions.Until(() => subscriptionEvents.Count >= 3);
 		var counters = subscriptionEvents.Take(3).Select(e => { Assert.Equal(id, (string?)e["subscriptionId"]); return (int)JsonNode.Parse((string)e["data"]!)!["counter"]!; });
 		Assert.Equal(new[] { 10, 15, 20 }, counters);
 

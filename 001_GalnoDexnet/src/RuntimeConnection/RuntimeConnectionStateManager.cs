@@ -31,6 +31,7 @@ internal class RuntimeConnectionStateManager : IRuntimeConnectionStateManager
 	public bool TrySetState(RuntimeConnectionState newState)
 	{
 		RuntimeConnectionState previous;
+		var current = newState == RuntimeConnectionState.Closed ? RuntimeConnectionState.Uninitialized : newState;
 		lock (SyncRoot)
 		{
 			previous = state;
@@ -38,10 +39,10 @@ internal class RuntimeConnectionStateManager : IRuntimeConnectionStateManager
 			{
 				return false;
 			}
-			state = newState == RuntimeConnectionState.Closed ? RuntimeConnectionState.Uninitialized : newState;
+			state = current;
 			Monitor.PulseAll(SyncRoot);
 		}
-		StateChanged?.Invoke(this, new RuntimeConnectionStateChangedEventArgs(previous, newState == RuntimeConnectionState.Closed ? RuntimeConnectionState.Uninitialized : newState));
+		StateChanged?.Invoke(this, new RuntimeConnectionStateChangedEventArgs(previous, current));
 		return true;
 	}
 
