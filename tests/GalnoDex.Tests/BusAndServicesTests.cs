@@ -92,7 +92,8 @@ public class BusAndServicesTests : IDisposable
 		RuntimeFactory.Instance.InstallService(typeof(IFarewell), typeof(Farewell));
 		var runtime = await standIn.ConnectAsync("services");
 		runtime.RegisterService<IGreeting, Greeting>();
-		Assert.IsType<Greeting>(runtime.GetService<IGreeting>());
+		runtime.RegisterService<IGreeting, LoudGreeting>();
+		Assert.IsType<LoudGreeting>(runtime.GetService<IGreeting>());
 		Assert.Same(runtime.GetService<IGreeting>(), runtime.GetService<IGreeting>());
 		Assert.IsType<Farewell>(runtime.GetService<IFarewell>());
 	}
@@ -100,6 +101,8 @@ public class BusAndServicesTests : IDisposable
 	public interface IGreeting { }
 
 	private class Greeting : IGreeting { }
+
+	private class LoudGreeting : IGreeting { }
 
 	public interface IFarewell { }
 

@@ -11,18 +11,19 @@ public class InteropTests : IDisposable
 
 	private static Context Instrument(string ticker) => new() { Type = "fdc3.instrument", Id = new() { ["ticker"] = ticker } };
 
-	private async Task<(IInteropClient, IInteropClient)> StartAsync(string broker)
+	private async Task<(IInteropClient, IInteropClient, IRuntime)> StartAsync(string broker)
 	{
 		await (await standIn.ConnectAsync($"{broker}-broker")).GetService<IInterop>().CreateAsync(broker).Within();
-		var first = await (await standIn.ConnectAsync($"{broker}-first")).GetService<IInterop>().ConnectAsync(broker).Within();
+		var firstRuntime = await standIn.ConnectAsync($"{broker}-first");
+		var first = await firstRuntime.GetService<IInterop>().ConnectAsync(broker).Within();
 		var second = await (await standIn.ConnectAsync($"{broker}-second")).GetService<IInterop>().ConnectAsync(broker).Within();
-		return (first, second);
+		return (first, second, firstRuntime);
 	}
 
 	[Fact]
 	public async Task ClientsShareContextThroughTheirGroup()
 	{
-		var (first, second) = await StartAsync("demo");
+		var (first, second, _) = await StartAsync("demo");
 		Assert.Equal(new[] { "green", "purple", "orange", "red", "pink", "yellow" }, (await first.GetContextGroupsAsync().Within()).Select(g => g.Id));
 		var red = await first.GetInfoForContextGroupAsync("red").Within();
 		Assert.Equal(("red", "#FF5E60"), (red.DisplayMetadata.Name, red.DisplayMetadata.Color));
@@ -52,7 +53,7 @@ public class InteropTests : IDisposable
 	[Fact]
 	public async Task TheBrokerFiltersDeliversOnJoiningAndRefuses()
 	{
-		var (first, second) = await StartAsync("rules");
+		var (first, second, firstRuntime) = await StartAsync("rules");
 		var received = new ConcurrentQueue<string>();
 		await first.AddContextHandlerAsync(context => received.Enqueue($"any {context.Type}")).Within();
 		await first.AddContextHandlerAsync(context => received.Enqueue($"instrument {context.Type}"), "fdc3.instrument").Within();
@@ -71,8 +72,19 @@ public class InteropTests : IDisposable
 
 		await first.JoinContextGroupAsync("orange").Within();
 		await TaskExtensions.Until(() => received.Count == 1);
+		await first.AddContextHandlerAsync(context => received.Enqueue($"contact {context.Name}"), "fdc3.contact").Within();
+		await TaskExtensions.Until(() => received.Count == 2);
 		await Task.Delay(300);
-		Assert.Equal(new[] { "any fdc3.contact" }, received);
+		Assert.Equal(new[] { "any fdc3.contact", "contact Ann" }, received);
+
+		var remaining = new ConcurrentQueue<string>();
+		await second.AddContextHandlerAsync(context => remaining.Enqueue(context.Type)).Within();
+		await second.JoinContextGroupAsync("orange").Within();
+		await firstRuntime.DisconnectAsync().Within();
+		await TaskExtensions.Until(() => second.GetAllClientsInContextGroupAsync("orange").Result.Length == 1);
+		await second.SetContextAsync(Instrument("IBM")).Within();
+		await TaskExtensions.Until(() => remaining.Count == 2);
+		Assert.Equal(new[] { "fdc3.contact", "fdc3.instrument" }, remaining);
 	}
 
 	public void Dispose() => standIn.Dispose();

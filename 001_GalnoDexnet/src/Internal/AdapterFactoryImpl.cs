@@ -40,7 +40,7 @@ internal class AdapterFactoryImpl : IAdapterFactory
 
 	public void RegisterService<TQuery, TImpl>()
 	{
-		typeMap.TryAdd(typeof(TQuery), typeof(TImpl));
+		typeMap[typeof(TQuery)] = typeof(TImpl);
 	}
 
 	public T? CreateInstance<T>(params object[] args) where T : class

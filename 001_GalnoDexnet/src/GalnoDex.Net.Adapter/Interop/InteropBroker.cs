@@ -67,6 +67,8 @@ internal class InteropBroker : IInteropBroker
 		channelProvider.ClientDisconnected += (object? sender, ChannelDisconnectedEventArgs e) =>
 		{
 			endpointIdInteropClientMap.Remove(e.Client.RemoteEndpoint.EndpointId);
+			endpointIdContextGroupIdMap.Remove(e.Client.RemoteEndpoint.EndpointId);
+			endpointIdHandlerIdContextTypeMap.Remove(e.Client.RemoteEndpoint.EndpointId);
 		};
 
 		channelProvider.RegisterTopic("setContext", async (JsonNode payload, IChannelClient channelClient) =>

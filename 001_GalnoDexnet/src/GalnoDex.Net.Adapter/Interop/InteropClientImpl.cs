@@ -73,7 +73,7 @@ namespace GalnoDex.Net.Adapter.Interop
 
             if (!contextTypeContextHandlerListMap.TryGetValue(handlerId, out var listeners))
             {
-                listeners = new List<ContextHandler>();
+                listeners = new List<ContextHandler> { handler };
 
                 contextTypeContextHandlerListMap.Add(handlerId, listeners);
 
@@ -93,8 +93,10 @@ namespace GalnoDex.Net.Adapter.Interop
                 }
                 await channelClient.DispatchAsync("contextHandlerRegistered", registerMessage).ConfigureAwait(false);
             }
-
-            listeners.Add(handler);
+            else
+            {
+                listeners.Add(handler);
+            }
         }
 
         public async Task RemoveContextHandlerAsync(ContextHandler handler)
