@@ -341,8 +341,6 @@ namespace GalnoDex.Runtime
                     else await AckAsync(connection, id);
                     break;
                 case "raise-event":
-                case "ping":
-                case "pong":
                     await AckAsync(connection, id);
                     break;
                 default:

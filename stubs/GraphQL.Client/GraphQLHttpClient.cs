@@ -59,10 +59,6 @@ namespace GraphQL.Client.Http
 
         public async Task<GraphQLResponse<T>> SendQueryAsync<T>(GraphQLRequest request)
         {
-            if (options.UseWebSocketForQueriesAndMutations)
-            {
-                return await CreateSubscriptionStream<T>(request).FirstAsync();
-            }
             using var content = new StringContent(JsonSerializer.Serialize(new { query = request.Query }), Encoding.UTF8, options.MediaType);
             using var response = await httpClient.PostAsync(options.EndPoint, content, disposed.Token);
             var body = await response.Content.ReadAsStringAsync(disposed.Token);

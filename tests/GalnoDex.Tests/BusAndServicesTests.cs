@@ -81,9 +81,17 @@ public class BusAndServicesTests : IDisposable
 		var logging = new CollectingLogging();
 		RuntimeFactory.Instance.SetupLogging(logging);
 		LogManager.Configuration.RuntimeTraceMessages = true;
-		await standIn.ConnectAsync("traced");
-		Assert.Contains(logging.Lines, line => line.StartsWith("Sending:") && line.Contains("request-authorization"));
-		Assert.Contains(logging.Lines, line => line.StartsWith("Receiving:") && line.Contains("authorization-response"));
+		try
+		{
+			await standIn.ConnectAsync("traced");
+			Assert.Contains(logging.Lines, line => line.StartsWith("Sending:") && line.Contains("request-authorization"));
+			Assert.Contains(logging.Lines, line => line.StartsWith("Receiving:") && line.Contains("authorization-response"));
+		}
+		finally
+		{
+			RuntimeFactory.Instance.SetupLogging(new LogManagerImpl.TraceLogging());
+			LogManager.Configuration.RuntimeTraceMessages = false;
+		}
 	}
 
 	[Fact]

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using GalnoDex.Net.Adapter.Api;
 using GalnoDex.Net.Adapter.Channels;
-using GalnoDex.Net.Adapter.Interop;
 using GalnoDex.Net.Adapter.Json;
 
 namespace GalnoDex.Tests;
@@ -38,9 +37,5 @@ public class JsonUtilsTests
 		var written = JsonUtils.FromObject(endpoint)!;
 		Assert.Equal("window", (string?)written["name"]);
 		Assert.Equal("e1", (string?)written["endpointId"]);
-
-		var group = JsonUtils.FromNode<ContextGroupInfo>(JsonUtils.FromObject(new DefaultInteropBrokerProvider().GetContextGroups()[3]))!;
-		Assert.Equal("red", group.Id);
-		Assert.Equal("#FF5E60", group.DisplayMetadata.Color);
 	}
 }

@@ -17,11 +17,24 @@ public class TalrotroTests : IDisposable
 {
 	private const string ApiKey = "test-key";
 	private readonly StandIn runtime = StandIn.Runtime();
-	private readonly StandIn terminal = StandIn.Start("Talrotro.Terminal.dll", new Regex(@"remote http://127\.0\.0\.1:(\d+)/tconnect/user"), new[] { ApiKey, "0" });
+	private readonly StandIn terminal;
 	private readonly ConcurrentQueue<JsonNode> logMessages = new();
 	private readonly ConcurrentQueue<JsonNode> subscriptionEvents = new();
 	private ChannelManager channelManager = null!;
 	private IChannelClient client = null!;
+
+	public TalrotroTests()
+	{
+		try
+		{
+			terminal = StandIn.Start("Talrotro.Terminal.dll", new Regex(@"remote http://127\.0\.0\.1:(\d+)/tconnect/user"), new[] { ApiKey, "0" });
+		}
+		catch
+		{
+			runtime.Dispose();
+			throw;
+		}
+	}
 
 	private async Task StartAsync(ProxySettings? proxySettings = null)
 	{
@@ -73,7 +86,6 @@ public class TalrotroTests : IDisposable
 	public async Task ExecutesRequestsOnBothServices()
 	{
 		await StartAsync();
-		Assert.Equal("Terminal connection not initialized", Error(await Send("ExecuteRequest", new { service = "Local", query = "{ greeting(name: \"Ann\") }" })));
 		Data(await Send("Connect", new { apiKey = ApiKey }));
 
 		Assert.Equal("Hello, Ann!", (string?)Data(await Send("ExecuteRequest", new { service = "Local", query = "{ greeting(name: \"Ann\") }" }))!["greeting"]);

@@ -55,7 +55,7 @@ namespace GalnoDex.Net.Adapter.Logging
             public void Error(string message) => Target.Error(message);
         }
 
-        private class TraceLogging : ILoggingImplementation, ILogger
+        internal class TraceLogging : ILoggingImplementation, ILogger
         {
             public ILogger GetLogger(Type type) => this;
 

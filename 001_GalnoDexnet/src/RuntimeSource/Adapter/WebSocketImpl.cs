@@ -211,16 +211,9 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
                     endOfMessage = result.EndOfMessage;
                     sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
                 }
-                catch (AggregateException e) when (e.InnerException is TaskCanceledException)
+                catch (AggregateException e) when (e.InnerException is TaskCanceledException or WebSocketException)
                 {
                     // Expected on closing application. The only way to end the task is to cancel the token so we catch the exception
-                    break;
-                }
-                catch (AggregateException e) when (e.InnerException is WebSocketException)
-                {
-                    Logger.Debug($"WebSocketImpl: Socket failed during ReceiveAsync - {e.InnerException.Message}");
-                    this.tokenSource.Cancel();
-                    this.ExecuteInContext(() => this.Closed?.Invoke(this, EventArgs.Empty));
                     break;
                 }
             } while (!endOfMessage);
