@@ -209,8 +209,10 @@ namespace GalnoDex.Runtime
                         await NakAsync(connection, id, $"The channel {name} already exists");
                         break;
                     }
+                    // Only the connections subscribed before the channel was made hear of it, not those that subscribe after the ack.
+                    var subscribers = Subscribers("channel/connected");
                     await AckAsync(connection, id, channel.Identity.DeepClone());
-                    await ChannelEventAsync("connected", channel, null);
+                    await ChannelEventAsync("connected", channel, null, subscribers);
                     Console.WriteLine($"{connection.Uuid} opened channel {name}");
                     break;
                 }
@@ -381,11 +383,14 @@ namespace GalnoDex.Runtime
             await ChannelEventAsync("client-disconnected", client.Channel, client.EndpointId);
         }
 
-        async Task ChannelEventAsync(string type, Channel channel, string? endpointId)
+        List<Connection> Subscribers(string eventKey)
         {
-            List<Connection> subscribers;
-            lock (gate) subscribers = connections.Where(c => c.Authorized && c.EventKeys.Contains($"channel/{type}")).ToList();
-            foreach (var connection in subscribers)
+            lock (gate) return connections.Where(c => c.Authorized && c.EventKeys.Contains(eventKey)).ToList();
+        }
+
+        async Task ChannelEventAsync(string type, Channel channel, string? endpointId, List<Connection>? subscribers = null)
+        {
+            foreach (var connection in subscribers ?? Subscribers($"channel/{type}"))
             {
                 await SendAsync(connection, "process-desktop-event", new JsonObject
                 {

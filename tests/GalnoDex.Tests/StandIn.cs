@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using GalnoDex.Net.Adapter;
 
@@ -10,6 +11,11 @@ namespace GalnoDex.Tests;
 /// </summary>
 sealed class StandIn : IDisposable
 {
+	// The adapter handles each message on a pool thread and blocks some of them on .Result, and the tests run many
+	// adapters in one process: a starved pool would hold some messages back long enough for later ones to overtake them.
+	[ModuleInitializer]
+	internal static void EnoughPoolThreads() => ThreadPool.SetMinThreads(64, 64);
+
 	private readonly Process process;
 	private bool disposed;
 
