@@ -33,6 +33,7 @@ public class ChannelTests : IDisposable
 
 		var connection = await connected.Task.Within();
 		Assert.Equal("1.0", (string?)connection.Payload["version"]);
+		Assert.Equal(ProtocolType.Classic, connection.Client.Options.Protocol);
 		Assert.Equal(5, await client.DispatchAsync<int>("add", new { a = 2, b = 3 }).Within());
 		await client.DispatchAsync("note", "hello").Within();
 		Assert.Equal("hello", await noted.Task.Within());
@@ -54,8 +55,14 @@ public class ChannelTests : IDisposable
 		var providerRuntime = await standIn.ConnectAsync("late-provider");
 		var client = clientRuntime.GetService<IChannels>().CreateClient(new ChannelConnectOptions("later") { Wait = true });
 		var connecting = client.ConnectAsync();
+		var refused = clientRuntime.GetService<IChannels>().CreateClient(new ChannelConnectOptions("closed") { Wait = true }).ConnectAsync();
 		await Task.Delay(500);
 		Assert.False(connecting.IsCompleted);
+
+		var refusing = providerRuntime.GetService<IChannels>().CreateProvider("closed");
+		refusing.ClientConnected += (_, _) => throw new InvalidOperationException("no clients today");
+		await refusing.OpenAsync().Within();
+		Assert.Contains("no clients today", (await Assert.ThrowsAnyAsync<Exception>(() => refused.Within())).Message);
 
 		var provider = providerRuntime.GetService<IChannels>().CreateProvider("later");
 		provider.RegisterTopic("ping", () => "pong");

@@ -39,6 +39,7 @@ namespace GalnoDex.Net.Adapter.Channels
                 protocol = new ProtocolOption(ProtocolType.Classic, 1);
             }
 
+            options = new ChannelConnectOptions(ChannelName, protocol.Protocol);
             RemoteEndpoint = clientEndpoint;
             ChannelID = RemoteEndpoint.EndpointId;
             handler = ProtocolHandlerFactory.CreateProtocolHandler(adapterFactory, protocol.Protocol, this);
@@ -203,7 +204,15 @@ namespace GalnoDex.Net.Adapter.Channels
         {
             if (ChannelName == e.ChannelName)
             {
-                await ConnectInternalAsync();
+                try
+                {
+                    await ConnectInternalAsync();
+                }
+                catch (Exception ex)
+                {
+                    // an async void handler must not throw: the failure goes to the connect task that ConnectAsync awaits
+                    connectTaskCompletionSource?.TrySetException(ex);
+                }
             }
         }
 
