@@ -47,6 +47,14 @@ public class BusAndServicesTests : IDisposable
 		await Task.Delay(300);
 		Assert.Equal("bus-b orders 30", received.Last());
 		Assert.DoesNotContain("bus-b quotes ignored", received);
+
+		var alarmed = new TaskCompletionSource();
+		a.Subscribe("alarm", (_, _, _) => { alarmed.TrySetResult(); throw new InvalidOperationException("a listener failed"); });
+		await TaskExtensions.Until(() => subscribed.Count == 3);
+		b.Publish("alarm", "ring");
+		await alarmed.Task.Within();
+		b.Publish("orders", new { price = 40 });
+		await TaskExtensions.Until(() => received.Count == 5);
 	}
 
 	[Fact]

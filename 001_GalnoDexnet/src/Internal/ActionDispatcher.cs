@@ -56,6 +56,10 @@ internal sealed class ActionDispatcher : IDisposable
 				Logger.Debug($"Dispatch Thread for {dispatchThreadName} cancelled");
 				break;
 			}
+			catch (Exception e)
+			{
+				Logger.Error($"Dispatch on {dispatchThreadName} failed: {e}");
+			}
 		}
 
 		Logger.Debug("Stopping Dispatch Thread for " + dispatchThreadName);

@@ -145,8 +145,15 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
             {
                 while (this.queuedSends.TryDequeue(out var buffer))
                 {
-                    this.websocket.SendAsync(buffer, WebSocketMessageType.Text, true, CancellationToken.None)
-                        .Wait(2000, cancelToken);
+                    try
+                    {
+                        this.websocket.SendAsync(buffer, WebSocketMessageType.Text, true, CancellationToken.None)
+                            .Wait(cancelToken);
+                    }
+                    catch (AggregateException e)
+                    {
+                        Logger.Error($"WebSocket send failed: {e.InnerException?.Message}");
+                    }
                 }
             }
         }
