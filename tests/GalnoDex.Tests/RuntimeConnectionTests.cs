@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using GalnoDex.Net.Adapter;
 
 namespace GalnoDex.Tests;
@@ -39,15 +43,43 @@ public class RuntimeConnectionTests : IDisposable
 	[Fact]
 	public async Task NothingListeningFailsWithinTheTimeout()
 	{
-		var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-		listener.Start();
-		var freePort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		var options = StandIn.KnownPort(freePort, "nobody-home");
+		var options = StandIn.KnownPort(FreePort(), "nobody-home");
 		options.RuntimeConnectTimeout = 3000;
 		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(options);
 		await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(6)));
 		Assert.False(runtime.IsConnected);
+	}
+
+	[Fact]
+	public async Task AMessageLongerThanAReadArrivesWhole()
+	{
+		var port = FreePort();
+		using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+		listener.Start();
+		var text = new string('€', 3000);
+		var serving = Task.Run(async () =>
+		{
+			var server = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+			await server.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+			await server.ReceiveAsync(new byte[16], CancellationToken.None);
+			await server.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+		});
+		var socket = new WebSocketImpl($"ws://127.0.0.1:{port}/", null!);
+		var received = new TaskCompletionSource<string>();
+		socket.MessageReceived += (_, e) => received.TrySetResult(e.Message);
+		socket.Open();
+		Assert.Equal(text, await received.Task.Within());
+		socket.Dispose();
+		await serving.Within();
+	}
+
+	private static int FreePort()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
 	}
 
 	public void Dispose() => standIn.Dispose();

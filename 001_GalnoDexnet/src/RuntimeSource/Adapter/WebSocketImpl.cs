@@ -187,6 +187,8 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
 
         var buffer = new byte[2048];
         var sb = new StringBuilder(buffer.Length);
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         var receiveBuffer = new ArraySegment<byte>(buffer, 0, buffer.Length);
         while (!this.cancelToken.IsCancellationRequested)
         {
@@ -216,7 +218,7 @@ class WebSocketImpl : IWebSocket, IAPIService, IDisposable
                     }
 
                     endOfMessage = result.EndOfMessage;
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, endOfMessage));
                 }
                 catch (AggregateException e) when (e.InnerException is TaskCanceledException or WebSocketException)
                 {
