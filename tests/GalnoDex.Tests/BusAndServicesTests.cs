@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Text.Json;
 using GalnoDex.Net.Adapter;
 using GalnoDex.Net.Adapter.Analytics;
@@ -77,10 +78,14 @@ public class BusAndServicesTests : IDisposable
 	[Fact]
 	public async Task UsageIsRegisteredOrRefusedWithTheReason()
 	{
-		var usage = (await standIn.ConnectAsync("usage")).GetService<IRegisterUsage>();
+		var runtime = await standIn.ConnectAsync("usage");
+		var usage = runtime.GetService<IRegisterUsage>();
 		await usage.RegisterUsage("talrotro", "1.0").Within();
 		var error = await Assert.ThrowsAsync<Exception>(() => usage.RegisterUsage("", "1.0").Within());
 		Assert.Equal("register-usage needs a componentName", error.Message);
+		var messaging = runtime.GetService<Net.Adapter.Interfaces.IRuntimeAPIMessaging>();
+		foreach (var callbacks in new[] { "successCallbacks", "errorCallbacks" })
+			Assert.Empty((System.Collections.IDictionary)messaging.GetType().GetField(callbacks, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(messaging)!);
 	}
 
 	[Fact]

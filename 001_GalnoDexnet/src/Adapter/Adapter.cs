@@ -179,6 +179,7 @@ namespace GalnoDex.Net.Adapter
                     {
                         successCallbacks.Remove(correlationId);
                     }
+                    errorCallbacks.Remove(correlationId);
                 }
             }
             else
@@ -191,6 +192,10 @@ namespace GalnoDex.Net.Adapter
                 }
                 errorCallbacks.TryGetValue(correlationId, out callback);
                 RemoveErrorCallback(correlationId);
+                lock (ackCallbackAccessLock)
+                {
+                    successCallbacks.Remove(correlationId);
+                }
             }
 
             ThreadPool.QueueUserWorkItem(delegate { callback?.Callback?.Invoke(new Ack(payload, callback.Source)); });

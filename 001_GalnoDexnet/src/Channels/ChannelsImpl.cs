@@ -130,7 +130,7 @@ namespace GalnoDex.Net.Adapter.Channels
         private void MessageChannel_Closed(object sender, EventArgs e)
         {
             var channel = sender as MessageChannel;
-            var key = channel?.ProviderEndpoint?.EndpointId ?? channel?.ChannelID;
+            var key = string.IsNullOrEmpty(channel?.ProviderEndpoint?.EndpointId) ? channel?.ChannelID : channel.ProviderEndpoint.EndpointId;
 
             if (key != null && channelMap.ContainsKey(key))
             {
@@ -217,7 +217,7 @@ namespace GalnoDex.Net.Adapter.Channels
             var ackToSenderAction = connection.AckToSender["action"].GetValue<string>();
             var ackToSenderPayload = connection.AckToSender["payload"];
 
-            var key = connection.ProviderIdentity.ChannelID ?? connection.ProviderIdentity.EndpointId ?? endpointMap[$"{connection.ProviderIdentity.ChannelID}/{connection.ProviderIdentity.Uuid}/{connection.ProviderIdentity.Name}"];
+            var key = (string.IsNullOrEmpty(connection.ProviderIdentity.EndpointId) ? connection.ProviderIdentity.ChannelID : connection.ProviderIdentity.EndpointId) ?? endpointMap.GetValueOrDefault($"{connection.ProviderIdentity.ChannelID}/{connection.ProviderIdentity.Uuid}/{connection.ProviderIdentity.Name}", string.Empty);
 
             if (!channelMap.TryGetValue(key, out MessageChannel? channelImpl))
             {

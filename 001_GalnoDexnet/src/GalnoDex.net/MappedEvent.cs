@@ -113,9 +113,9 @@ namespace GalnoDex.Net.Adapter
         {
             if (!disposedValue)
             {
+                _eventHandlers = null;
                 UnsubscribeIfNeeded();
                 _subscribed = false;
-                _eventHandlers = null;
                 runtime.Connected -= DesktopConnection_Connected;
                 runtime.Disconnected -= DesktopConnection_Disconnected;
 

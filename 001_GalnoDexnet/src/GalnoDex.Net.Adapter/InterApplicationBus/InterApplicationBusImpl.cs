@@ -272,7 +272,7 @@ namespace GalnoDex.Net.Adapter.InterApplicationBus
                     GenerateCallbackKey("*", null, topic), // Any (uuid) with Any (window) and a matching topic
                     GenerateCallbackKey(uuid, null, topic), // A (uuid), Any window, matching topic
                     GenerateCallbackKey(uuid, windowName, topic), // Equals (uuid), equals (window), and a matching topic
-                };
+                }.Distinct(); // with no window name, the keys that differ only by window are the same
             }
             else
             {
@@ -284,7 +284,7 @@ namespace GalnoDex.Net.Adapter.InterApplicationBus
                     GenerateCallbackKey("*", null, topic), // Any (uuid), Any window, and a matching topic
                     GenerateCallbackKey(uuid, null, topic), // A (uuid), Any window, matching topic
                     GenerateCallbackKey(uuid, windowName, topic), // Equals (uuid), equals (window), and a matching topic
-                };
+                }.Distinct(); // with no window name, the keys that differ only by window are the same
             }
         }
 
