@@ -15,9 +15,10 @@ public class JsonUtilsTests
 		Assert.Equal("unsubscribe", (string?)message["action"]);
 		Assert.Equal("prices", (string?)message["payload"]!["topic"]);
 
-		var channelEvent = JsonUtils.FromNode<ChannelEventArgs>(JsonNode.Parse("""{"type":"client-disconnected","channelName":"demo","endpointId":"e1"}"""));
+		var channelEvent = JsonUtils.FromNode<ChannelEventArgs>(JsonNode.Parse("""{"topic":"channel","type":"client-disconnected","channelName":"demo","endpointId":"e1"}"""));
 		Assert.Equal(ChannelEventType.ClientDisconnected, channelEvent!.EventType);
 		Assert.Equal("e1", channelEvent.EndPointId);
+		Assert.Equal("channel", (string?)JsonUtils.FromObject(channelEvent)!["topic"]);
 	}
 
 	[Fact]

@@ -62,11 +62,21 @@ public class LaunchTests : IDisposable
 	}
 
 	[Fact]
-	public void TheSecurityRealmIsSplitFromTheArguments()
+	public void TheWrittenManifestSplitsTheRealmAndKeepsTheWindowOptions()
 	{
 		var options = new RuntimeOptions { SecurityRealm = "desk", Arguments = "--a --b" };
+		var app = new ApplicationOptions("desk", "desk", "http://localhost/desk.html");
+		app.MainWindowOptions!.BackgroundColor = System.Drawing.Color.White;
+		app.MainWindowOptions.CornerRoundingWidth = 8;
+		app.MainWindowOptions.ResizeRegionSize = 6;
+		options.StartupApplicationOptions = app;
 		var written = Net.Adapter.Json.JsonUtils.ConvertToJsonString(options.StartupManifest);
 		Assert.Contains("\"arguments\":\"--security-realm=desk --a --b\"", written);
+		Assert.Contains("\"frameConnect\":\"main-window\"", written);
+		Assert.Contains("\"backgroundColor\":\"#FFFFFFFF\"", written);
+		Assert.Contains("\"cornerRounding\":{\"height\":0,\"width\":8}", written);
+		Assert.Contains("\"resizeRegion\":{\"size\":6,\"bottomRightCorner\":4}", written);
+		Assert.Equal("http://localhost/desk.html", (string?)app.MainWindowOptions.getJsonCopy()["url"]);
 
 		var quoted = Net.Adapter.Json.JsonUtils.FromString<RuntimeManifest>("""{"arguments":"--x --security-realm=\"my realm\" --y"}""")!;
 		Assert.Equal("my realm", quoted.SecurityRealm);

@@ -22,24 +22,28 @@ namespace GalnoDex.Net.Adapter
         /// Unique runtimeID - See <see cref="Environment.RuntimeID"/>
         /// </summary>
         [JsonPropertyName("_runtimeID")]
+        [JsonInclude]
         protected string RuntimeID { get; set; }
 
         /// <summary>
         /// Uuid of source object
         /// </summary>
         [JsonPropertyName("uuid")]
+        [JsonInclude]
         protected string? Uuid { get; set; }
 
         /// <summary>
         /// Name of source object for the event.
         /// </summary>
         [JsonPropertyName("name")]
+        [JsonInclude]
         protected string? Name { get; set; }
 
         /// <summary>
         /// Topic of the event.
         /// </summary>
         [JsonPropertyName("topic")]
+        [JsonInclude]
         protected string Topic { get; set; }
 
         void IJsonOnDeserialized.OnDeserialized()

@@ -30,7 +30,7 @@ namespace GalnoDex.Net.Adapter
         /// <returns>A new JsonNode containing a copy of this object.</returns>
         public JsonNode getJsonCopy()
         {
-            return JsonSerializer.SerializeToNode(this); // make a copy and return it
+            return JsonSerializer.SerializeToNode(this, GetType()); // make a copy of the whole (derived) object and return it
         }
 
         private static PropertyInfo? GetPropertyInfo(OptionsEx optsObj, string name)

@@ -63,6 +63,7 @@ namespace GalnoDex.Net.Adapter
         public string? ApplicationIcon { get; set; }
 
         [JsonPropertyName("frameConnect")]
+        [JsonInclude]
         private string FrameConnect { get; set; } = Default.FrameConnect;
 
         [JsonPropertyName("mainWindowOptions")]
@@ -70,6 +71,7 @@ namespace GalnoDex.Net.Adapter
         public WindowOptions? MainWindowOptions { get; set; }
 
         [JsonPropertyName("childWindowAutoAuth")]
+        [JsonInclude]
         private bool ChildWindowAutoAuthenticate { get; set; } = Default.ChildWindowAutoAuthenticate;
 
         [JsonPropertyName("webSecurity")]

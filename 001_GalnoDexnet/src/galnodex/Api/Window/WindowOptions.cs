@@ -110,6 +110,7 @@ namespace GalnoDex.Net.Adapter
         /// Color to go behind your child window to prevent a flash when a child window is launched | it's initalized to black. the color as ARGB
         /// </summary>
         [JsonPropertyName("backgroundColor")]
+        [JsonInclude]
         private string BackgroundColorCode
         {
             //The IE web browser apparently does not recognize the ARGB. Changing the order to RGBA throws an Argument error.
@@ -140,6 +141,7 @@ namespace GalnoDex.Net.Adapter
         [JsonPropertyName("cornerRounding")]
         [DefaultValue(Default.CornerRounding)]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        [JsonInclude]
         private CornerRoundingOptions CornerRounding { get; set; }
         [JsonIgnore]
         public int CornerRoundingHeight 
@@ -302,6 +304,7 @@ namespace GalnoDex.Net.Adapter
         [JsonPropertyName("resizeRegion")]
         [DefaultValue(Default.ResizeRegion)]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        [JsonInclude]
         private ResizeRegionOptions ResizeRegion { get; set; }
 
         [JsonIgnore]
