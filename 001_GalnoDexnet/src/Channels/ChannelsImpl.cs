@@ -120,7 +120,7 @@ namespace GalnoDex.Net.Adapter.Channels
         {
             var channel = (MessageChannel)sender;
 
-            var mapKey = (string.IsNullOrEmpty(channel.ProviderEndpoint?.EndpointId) ? channel.ChannelID : channel.ProviderEndpoint?.EndpointId) ?? throw new InvalidOperationException("Could not find a suitable channel key to map channel");
+            var mapKey = ChannelKey(channel.ProviderEndpoint?.EndpointId, channel.ChannelID) ?? throw new InvalidOperationException("Could not find a suitable channel key to map channel");
 
             mapChannel(mapKey, channel);
 
@@ -130,7 +130,7 @@ namespace GalnoDex.Net.Adapter.Channels
         private void MessageChannel_Closed(object sender, EventArgs e)
         {
             var channel = sender as MessageChannel;
-            var key = string.IsNullOrEmpty(channel?.ProviderEndpoint?.EndpointId) ? channel?.ChannelID : channel.ProviderEndpoint.EndpointId;
+            var key = ChannelKey(channel?.ProviderEndpoint?.EndpointId, channel?.ChannelID);
 
             if (key != null && channelMap.ContainsKey(key))
             {
@@ -139,6 +139,9 @@ namespace GalnoDex.Net.Adapter.Channels
 
             channel.Closed -= MessageChannel_Opened;
         }
+
+        // A channel is mapped under its provider's endpoint id, or under its channel id when that is empty.
+        private static string? ChannelKey(string? endpointId, string? channelId) => string.IsNullOrEmpty(endpointId) ? channelId : endpointId;
 
         private void mapChannel(string key, MessageChannel channel)
         {
@@ -217,7 +220,7 @@ namespace GalnoDex.Net.Adapter.Channels
             var ackToSenderAction = connection.AckToSender["action"].GetValue<string>();
             var ackToSenderPayload = connection.AckToSender["payload"];
 
-            var key = (string.IsNullOrEmpty(connection.ProviderIdentity.EndpointId) ? connection.ProviderIdentity.ChannelID : connection.ProviderIdentity.EndpointId) ?? endpointMap.GetValueOrDefault($"{connection.ProviderIdentity.ChannelID}/{connection.ProviderIdentity.Uuid}/{connection.ProviderIdentity.Name}", string.Empty);
+            var key = ChannelKey(connection.ProviderIdentity.EndpointId, connection.ProviderIdentity.ChannelID) ?? endpointMap.GetValueOrDefault($"{connection.ProviderIdentity.ChannelID}/{connection.ProviderIdentity.Uuid}/{connection.ProviderIdentity.Name}", string.Empty);
 
             if (!channelMap.TryGetValue(key, out MessageChannel? channelImpl))
             {
