@@ -12,4 +12,4 @@ dotnet stubs/GalnoDex.Runtime/bin/Debug/net10.0/GalnoDex.Runtime.dll "$RUNTIME_P
 dotnet stubs/Talrotro.Terminal/bin/Debug/net10.0/Talrotro.Terminal.dll "$API_KEY" "$REMOTE_PORT" &
 sleep 3
 TerminalConnect__RemoteEndPoint="http://127.0.0.1:$REMOTE_PORT/tconnect/user" \
-  dotnet 002_GalnoDexTalrotro/bin/Debug/net10.0/GalnoDex.Talrotro.dll "$OWNER" demo-license "$RUNTIME_PORT" demo-realm "$CHANNEL"
+  dotnet GalnoDex.Talrotro/bin/Debug/net10.0/GalnoDex.Talrotro.dll "$OWNER" demo-license "$RUNTIME_PORT" demo-realm "$CHANNEL"

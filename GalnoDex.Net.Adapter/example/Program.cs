@@ -2,7 +2,7 @@
 // It connects to the runtime on its port, connects a channel client to <channelName> with an
 // AdapterConnectionRequest {version}, sends "<Topic> <json>" lines read from stdin, and prints each answer
 // and each LogMessage and SubscriptionEvent that it is sent.
-// Usage: dotnet run --project 001_GalnoDexnet/example -- <port> <uuid> <channelName>
+// Usage: dotnet run --project GalnoDex.Net.Adapter/example -- <port> <uuid> <channelName>
 using System.Text.Json.Nodes;
 using GalnoDex.Net.Adapter;
 using GalnoDex.Net.Adapter.Channels;
