@@ -43,10 +43,10 @@ public class Ack : EventArgs
 		RuntimeError? error = null;
 		if (JsonUtils.ContainsKey(message, "error"))
 		{
-			JsonNode? j  = JsonUtils.getJSONObject(message, "error", null);
-			string?   m  = JsonUtils.ContainsKey(j, "message") ? JsonUtils.getJSONString(j, "message", null) : null;
-			string?   st = JsonUtils.ContainsKey(j, "stack") ? JsonUtils.getJSONString(j, "stack", null)       : null;
-			error = new RuntimeError(m, st);
+			JsonNode? errorNode    = JsonUtils.getJSONObject(message, "error", null);
+			string?   errorMessage = JsonUtils.ContainsKey(errorNode, "message") ? JsonUtils.getJSONString(errorNode, "message", null) : null;
+			string?   stack        = JsonUtils.ContainsKey(errorNode, "stack") ? JsonUtils.getJSONString(errorNode, "stack", null)       : null;
+			error = new RuntimeError(errorMessage, stack);
 		}
 
 		return error;

@@ -22,13 +22,13 @@ internal static class ManifestUtils
 
 		bool isRelativeUri = Uri.IsWellFormedUriString(path, UriKind.Relative);
 		bool isLocalPath   = Path.IsPathRooted(path);
-		string convertablePath = path;
+		string convertiblePath = path;
 		if (isRelativeUri && !isLocalPath)
 		{
-			convertablePath = Path.Combine(Environment.CurrentDirectory, path);
+			convertiblePath = Path.Combine(Environment.CurrentDirectory, path);
 		}
 
-		return new Uri(convertablePath).AbsoluteUri;
+		return new Uri(convertiblePath).AbsoluteUri;
 	}
 }
 

@@ -113,8 +113,8 @@ namespace GalnoDex.Net.Adapter
 
             if (!options.RuntimeConnectOptions.HasFlag(RuntimeConnectOptions.DirectLaunch))
             {
-                var args = this.adapterFactory.CreateInstance<IRVMServices>();
-                args.Launch(options, !(_rvmLaunched) || isNonOptionsChange, out configUrl, () => { });
+                var rvmServices = this.adapterFactory.CreateInstance<IRVMServices>();
+                rvmServices.Launch(options, !_rvmLaunched || isNonOptionsChange, out configUrl, () => { });
                 _rvmLaunched = true;
             }
             else if (!options.RuntimeConnectOptions.HasFlag(RuntimeConnectOptions.UseExternal))
@@ -284,7 +284,7 @@ namespace GalnoDex.Net.Adapter
                 return;
             }
 
-            var r = new
+            var payload = new
             {
                 uuid = uuid,
                 type = externalAuthorizationType,
@@ -300,7 +300,7 @@ namespace GalnoDex.Net.Adapter
                 }
             };
 
-            apiMessaging.SendAction("request-external-authorization", JsonValue.Create(r),
+            apiMessaging.SendAction("request-external-authorization", JsonValue.Create(payload),
                 null,
                 delegate (Ack nak)
                 {

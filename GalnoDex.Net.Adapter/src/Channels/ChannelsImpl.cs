@@ -61,7 +61,7 @@ namespace GalnoDex.Net.Adapter.Channels
 
         #endregion IDisposable Support
 
-        #region IChannelInternalEvents
+        #region IChannelsInternalEvents
 
         event EventHandler<ChannelEventArgs> IChannelsInternalEvents.ChannelCreated
         {
@@ -81,7 +81,7 @@ namespace GalnoDex.Net.Adapter.Channels
             remove { globalChannelEvents.Remove(ChannelEventType.ClientDisconnected, value); }
         }
 
-        #endregion IChannelInternalEvents
+        #endregion IChannelsInternalEvents
 
         public IChannelClient CreateClient(string channelName, object interopConfig = null)
         {

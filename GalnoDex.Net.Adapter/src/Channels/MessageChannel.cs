@@ -19,7 +19,7 @@ namespace GalnoDex.Net.Adapter.Channels
 
         protected IChannels Channels { get; }
 
-        private class ChannelSubscripton
+        private class ChannelSubscription
         {
             public Type ArgumentType { get; set; }
             public Type ResultType { get; set; }
@@ -28,7 +28,7 @@ namespace GalnoDex.Net.Adapter.Channels
             public bool IsAsync => (ResultType != null) && (ResultType.Equals(typeof(Task)) || ResultType.IsSubclassOf(typeof(Task)));
         }
 
-        private Dictionary<string, ChannelSubscripton> subscriptions = new();
+        private Dictionary<string, ChannelSubscription> subscriptions = new();
 
         internal MessageChannel(IChannels channels, IAdapterFactory adapterFactory, string channelName)
         {
@@ -45,7 +45,7 @@ namespace GalnoDex.Net.Adapter.Channels
             this.adapterFactory = adapterFactory;
             runtimeAPIMessaging = adapterFactory.GetInstance<IRuntimeAPIMessaging>();
             this.ProviderEndpoint = provider.ProviderEndpoint;
-            this.subscriptions = new Dictionary<string, ChannelSubscripton>(provider.subscriptions);
+            this.subscriptions = new Dictionary<string, ChannelSubscription>(provider.subscriptions);
             this.ChannelName = ProviderEndpoint.ChannelName;
         }
 
@@ -95,7 +95,7 @@ namespace GalnoDex.Net.Adapter.Channels
                 throw new InvalidOperationException("Subscription already registered for topic: " + topic + ". Unsubscribe before adding a new subscription");
             }
 
-            subscriptions[topic] = new ChannelSubscripton()
+            subscriptions[topic] = new ChannelSubscription()
             {
                 Listener = listener,
                 ArgumentType = argumentType,
@@ -110,11 +110,11 @@ namespace GalnoDex.Net.Adapter.Channels
 
         internal Task<JsonNode> ProcessChannelMessage(string topic, JsonNode payload, object sender)
         {
-            var tsc = new TaskCompletionSource<JsonNode>();
+            var tcs = new TaskCompletionSource<JsonNode>();
             var isMatchingSubscription = false;
 
             ChannelEndpoint senderIdentity = sender is ChannelEndpoint ? (ChannelEndpoint)sender : JsonUtils.FromString<ChannelEndpoint>(sender.ToString());
-            ChannelSubscripton subscription;
+            ChannelSubscription subscription;
             if (this.subscriptions.Count != 0)
             {
                 isMatchingSubscription = this.subscriptions.TryGetValue(topic, out subscription);
@@ -166,7 +166,7 @@ namespace GalnoDex.Net.Adapter.Channels
                         {
                             if (task.IsFaulted)
                             {
-                                tsc.SetException(task.Exception!);
+                                tcs.SetException(task.Exception!);
                             }
                             else
                             {
@@ -174,30 +174,30 @@ namespace GalnoDex.Net.Adapter.Channels
                                 if (prop != null)
                                 {
                                     var o = prop.GetValue(task);
-                                    tsc.SetResult(subscription.ResultType == null ? null : JsonUtils.FromObject(o));
+                                    tcs.SetResult(subscription.ResultType == null ? null : JsonUtils.FromObject(o));
                                 }
                                 else
                                 {
-                                    tsc.SetResult(null);
+                                    tcs.SetResult(null);
                                 }
                             }
                         });
                 }
                 else
                 {
-                    tsc.SetResult(subscription.ResultType == null ? null : response == null ? null : JsonUtils.FromObject(response));
+                    tcs.SetResult(subscription.ResultType == null ? null : response == null ? null : JsonUtils.FromObject(response));
                 }
             }
             catch (Exception e)
             {
-                tsc.SetException(e);
+                tcs.SetException(e);
             }
-            return tsc.Task;
+            return tcs.Task;
         }
 
         internal Task<TResult> SendAsync<TResult>(ChannelEndpoint destination, ChannelEndpoint provider, string topic, object payload)
         {
-            var tsc = new TaskCompletionSource<TResult>();
+            var tcs = new TaskCompletionSource<TResult>();
 
             var channelPayload = JsonUtils.FromObject(destination);
             channelPayload!["providerIdentity"] = JsonUtils.FromObject(provider);
@@ -207,7 +207,7 @@ namespace GalnoDex.Net.Adapter.Channels
             this.runtimeAPIMessaging.SendAction("send-channel-message", channelPayload, new AckCallback(ack =>
             {
                 var data = ack.getData()["result"];
-                tsc.SetResult(data != null ? JsonUtils.FromNode<TResult>(data) : default);
+                tcs.SetResult(data != null ? JsonUtils.FromNode<TResult>(data) : default);
                 try
                 {
                     if (data is JsonObject)
@@ -221,7 +221,7 @@ namespace GalnoDex.Net.Adapter.Channels
                 }
             }), new AckCallback(nak =>
             {
-                tsc.SetException(new Exception(nak.getJsonObject()["reason"].ToString()));
+                tcs.SetException(new Exception(nak.getJsonObject()["reason"].ToString()));
                 try
                 {
                     var data = nak.getData()?["result"];
@@ -235,7 +235,7 @@ namespace GalnoDex.Net.Adapter.Channels
                     Logger.Debug("Error clearing error_callback map within send-channel", e);
                 }
             }), null);
-            return tsc.Task;
+            return tcs.Task;
         }
 
         protected void OnOpened()

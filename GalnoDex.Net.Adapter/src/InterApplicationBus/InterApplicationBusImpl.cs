@@ -43,11 +43,11 @@ namespace GalnoDex.Net.Adapter.InterApplicationBus
             messageBusDispatcher = new ActionDispatcher(nameof(InterApplicationBusImpl) + ":MessageBusDispatcher");
             messageBusDispatcher.Start();
 
-            var actionManager = adapterFactory.GetInstance<IActionResultDispatcher>();
+            var actionResultDispatcher = adapterFactory.GetInstance<IActionResultDispatcher>();
 
-            actionManager.RegisterActionHandler("process-message", typeof(InterApplicationBusImpl), ProcessMessageBusMessage);
-            actionManager.RegisterActionHandler("subscriber-added", typeof(InterApplicationBusImpl), ProcessSubscriberAdded);
-            actionManager.RegisterActionHandler("subscriber-removed", typeof(InterApplicationBusImpl), ProcessSubscriberRemoved);
+            actionResultDispatcher.RegisterActionHandler("process-message", typeof(InterApplicationBusImpl), ProcessMessageBusMessage);
+            actionResultDispatcher.RegisterActionHandler("subscriber-added", typeof(InterApplicationBusImpl), ProcessSubscriberAdded);
+            actionResultDispatcher.RegisterActionHandler("subscriber-removed", typeof(InterApplicationBusImpl), ProcessSubscriberRemoved);
         }
 
         public void AddSubscribeListener(InterAppSubscriptionListener listener)

@@ -60,7 +60,7 @@ namespace GalnoDex.Net.Adapter.Interop
 			return contextGroups;
 		}
 
-		public bool IsConnectionAuthorized(ChannelEndpoint clientIdentity, JsonNode connectionPaylod)
+		public bool IsConnectionAuthorized(ChannelEndpoint clientIdentity, JsonNode connectionPayload)
 		{
 			return true;
 		}

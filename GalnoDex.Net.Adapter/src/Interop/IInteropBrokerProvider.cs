@@ -7,6 +7,6 @@ namespace GalnoDex.Net.Adapter.Interop
     {
         ContextGroupInfo[] GetContextGroups();
 
-        bool IsConnectionAuthorized(ChannelEndpoint clientIdentity, JsonNode connectionPaylod);
+        bool IsConnectionAuthorized(ChannelEndpoint clientIdentity, JsonNode connectionPayload);
     }
 }

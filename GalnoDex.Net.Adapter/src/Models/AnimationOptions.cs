@@ -7,7 +7,7 @@ namespace GalnoDex.Net.Adapter
     [ExcludeFromCodeCoverage]
     public class AnimationOptions
     {
-        private JsonNode options_ = JsonUtils.EmptyNode;
+        private JsonNode options = JsonUtils.EmptyNode;
 
         public AnimationOptions(bool interrupt)
         {
@@ -16,13 +16,13 @@ namespace GalnoDex.Net.Adapter
 
         public JsonNode Raw
         {
-            get { return options_; }
+            get { return options; }
         }
 
         public bool Interrupt
         {
-            get => JsonUtils.getJSONBool(options_, "interrupt", true);
-            set => JsonUtils.updateJSONValue(options_, "interrupt", value);
+            get => JsonUtils.getJSONBool(options, "interrupt", true);
+            set => JsonUtils.updateJSONValue(options, "interrupt", value);
         }
     }
 }
