@@ -4,6 +4,6 @@ namespace GalnoDex.Net.Adapter
 {
     interface IRuntimeConnectionMaintainer
     {
-        void Start(Action openComms, Action closeComms, Action cleanupComms, int connectionTimeoutMs = 10000);
+        void Start(Action openComms, Action closeComms, Action cleanupComms, int connectionTimeoutMs = RuntimeOptions.DefaultRuntimeConnectTimeoutMs);
     }
 }

@@ -57,13 +57,13 @@ namespace GalnoDex.Net.Adapter
             }
         }
 
-        public void Start(Action openComms, Action closeComms, Action cleanupComms, int connectionTimeoutMs = 10000)
+        public void Start(Action openComms, Action closeComms, Action cleanupComms, int connectionTimeoutMs = RuntimeOptions.DefaultRuntimeConnectTimeoutMs)
         {
             this.openComms = openComms;
             this.closeComms = closeComms;
             this.cleanupComms = cleanupComms;
             TimeSpan connectionTimeout = TimeSpan.FromMilliseconds(connectionTimeoutMs);
-            Task connectTask = Task.Run(Connect).WaitAsync(connectionTimeout).ContinueWith(t =>
+            Task.Run(Connect).WaitAsync(connectionTimeout).ContinueWith(t =>
             {
                 if (!t.IsFaulted)
                 {
