@@ -91,8 +91,8 @@ namespace GalnoDex.Net.Adapter
 
         private void EventListener(JsonNode payload)
         {
-            object typedJsonObject = JsonUtils.FromNode<TEventArgs>(payload);
-            _eventHandlers?.Invoke(sender, (TEventArgs)typedJsonObject);
+            var typedJsonObject = JsonUtils.FromNode<TEventArgs>(payload);
+            _eventHandlers?.Invoke(sender, typedJsonObject);
         }
 
         private void DesktopConnection_Connected(object? sender, EventArgs e)

@@ -36,8 +36,7 @@ namespace GalnoDex.Net.Adapter
 
         public void SendPayload(object payload, AckCallback? successCallback = null, AckCallback? errorCallback = null, Object? source = null)
         {
-            var rma = new RuntimeActionMessage(payload);
-            SendActionMessage(rma, successCallback, errorCallback, source);
+            SendActionMessage(new RuntimeActionMessage(payload), successCallback, errorCallback, source);
         }
 
         public async Task<TResult?> SendActionAsync<TResult>(string action, object? payload, Object? source)
@@ -46,7 +45,7 @@ namespace GalnoDex.Net.Adapter
             var rawData = result.getData();
             if (rawData != null)
             {
-                return (TResult?)JsonUtils.FromNode<TResult>(rawData);
+                return JsonUtils.FromNode<TResult>(rawData);
             }
             return default;
         }
@@ -205,11 +204,7 @@ namespace GalnoDex.Net.Adapter
         {
             lock (ackCallbackAccessLock)
             {
-                ListenerSourcePair? lisSrc;
-                if (errorCallbacks.TryGetValue(correlationId, out lisSrc))
-                {
-                    errorCallbacks.Remove(correlationId);
-                }
+                errorCallbacks.Remove(correlationId);
             }
         }
     }

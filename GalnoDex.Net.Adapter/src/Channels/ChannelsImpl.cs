@@ -199,9 +199,7 @@ namespace GalnoDex.Net.Adapter.Channels
             {
                 try
                 {
-                    var channelTask = channelImpl.ProcessChannelMessage(args.Action, args.Payload, args.SenderIdentity!);
-                    var result = channelTask.Result;
-                    ackToSenderPayload!["payload"]!["result"] = result;
+                    ackToSenderPayload!["payload"]!["result"] = channelImpl.ProcessChannelMessage(args.Action, args.Payload, args.SenderIdentity!).Result;
                 }
                 catch (Exception ex)
                 {

@@ -105,7 +105,7 @@ namespace GalnoDex.Net.Adapter.Channels
             {
                 payload["payload"] = JsonUtils.FromObject(clientChannel.Options.Payload);
             }
-            var offer =             new JsonObject
+            var offer = new JsonObject
             {
                 ["supportedProtocols"] = new JsonArray
                 {

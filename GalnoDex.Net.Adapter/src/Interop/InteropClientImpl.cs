@@ -135,7 +135,6 @@ namespace GalnoDex.Net.Adapter.Interop
 
         public async Task<ContextGroupInfo[]> GetContextGroupsAsync()
         {
-            var payload = new JsonObject();
             return await channelClient.DispatchAsync<ContextGroupInfo[]>("getContextGroups").ConfigureAwait(false);
         }
 

@@ -36,7 +36,7 @@ namespace GalnoDex.Net.Adapter
         private static PropertyInfo? GetPropertyInfo(OptionsEx optsObj, string name)
         {
             Type type = optsObj.GetType();
-            string key = optsObj.GetType().ToString();
+            string key = type.ToString();
 
             if (!classProperties.ContainsKey(key))
             {
