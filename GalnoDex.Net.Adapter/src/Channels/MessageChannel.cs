@@ -168,6 +168,10 @@ namespace GalnoDex.Net.Adapter.Channels
                             {
                                 tcs.SetException(task.Exception!);
                             }
+                            else if (task.IsCanceled)
+                            {
+                                tcs.SetCanceled();
+                            }
                             else
                             {
                                 var prop = task.GetType().GetProperty("Result");
