@@ -46,6 +46,11 @@ public class ChannelTests : IDisposable
 
 		await client.DisconnectAsync().Within();
 		Assert.Same(connection.Client, await disconnected.Task.Within());
+
+		disconnected = new TaskCompletionSource<IChannelClient>();
+		await client.ConnectAsync().Within();
+		await client.DisconnectAsync().Within();
+		await disconnected.Task.Within();
 	}
 
 	[Fact]
@@ -78,12 +83,15 @@ public class ChannelTests : IDisposable
 		var clientRuntime = await standIn.ConnectAsync("curious-client");
 		var provider = providerRuntime.GetService<IChannels>().CreateProvider("strict");
 		provider.RegisterTopic("known", () => 1);
+		provider.RegisterTopic("cancelled", () => Task.FromCanceled<int>(new CancellationToken(true)));
 		await provider.OpenAsync().Within();
 		var client = clientRuntime.GetService<IChannels>().CreateClient("strict");
 		await client.ConnectAsync().Within();
 
 		var error = await Assert.ThrowsAnyAsync<Exception>(() => client.DispatchAsync<int>("unknown").Within());
 		Assert.Contains("No registered action.", error.Message);
+		error = await Assert.ThrowsAnyAsync<Exception>(() => client.DispatchAsync<int>("cancelled").Within());
+		Assert.Contains("A task was canceled.", error.Message);
 	}
 
 	public void Dispose() => standIn.Dispose();

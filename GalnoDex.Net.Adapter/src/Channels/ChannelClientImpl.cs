@@ -56,6 +56,7 @@ namespace GalnoDex.Net.Adapter.Channels
             if (connectTaskCompletionSource == null)
             {
                 connectTaskCompletionSource = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+                disconnectTaskCompletionSource = null;
 
                 // Do not listen for channel events until connect() API returns successfully
                 ((IChannelsInternalEvents)Channels).ChannelCreated -= Channel_ChannelCreated;

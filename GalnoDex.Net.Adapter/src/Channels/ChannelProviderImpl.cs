@@ -42,7 +42,7 @@ namespace GalnoDex.Net.Adapter.Channels
                 // clients connected via a provider listener
                 ((IChannelsRegistrations)Channels).RemoveChannel(e.EndPointId);
                 ProtocolHandler protocolHandler;
-                if (protocolHandlerMap.TryGetValue(e.EndPointId, out protocolHandler))
+                if (protocolHandlerMap.TryRemove(e.EndPointId, out protocolHandler))
                 {
                     protocolHandler.Dispose();
                 }
