@@ -94,7 +94,7 @@ internal class RuntimeManifest
 	private void ExtractArguments(string value)
 	{
 		var expression = new Regex("((?<prefix>.*) )?--security-realm=((\\\"(?<securityRealm>[^\\\"]*)\\\")|(?<securityRealm>[\\w-]*))( (?<suffix>.*))?");
-		var match      = expression.Match(value);
+		var match      = expression.Match(value ?? string.Empty);
 		if (match.Success)
 		{
 			this.SecurityRealm = match.Groups["securityRealm"].Value;
@@ -113,7 +113,7 @@ internal class RuntimeManifest
 			return this.Arguments;
 		}
 
-		return "--security-realm=" + this.SecurityRealm + " " + this.Arguments;
+		return "--security-realm=" + (this.SecurityRealm.Contains(' ') ? "\"" + this.SecurityRealm + "\"" : this.SecurityRealm) + " " + this.Arguments;
 	}
 
 	// Do not use these default outside of the Manifest accessors.

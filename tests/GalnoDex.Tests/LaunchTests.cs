@@ -81,6 +81,8 @@ public class LaunchTests : IDisposable
 		var quoted = Net.Adapter.Json.JsonUtils.FromString<RuntimeManifest>("""{"arguments":"--x --security-realm=\"my realm\" --y"}""")!;
 		Assert.Equal("my realm", quoted.SecurityRealm);
 		Assert.Equal("--x --y", quoted.Arguments);
+		Assert.Equal("my realm", Net.Adapter.Json.JsonUtils.FromString<RuntimeManifest>(Net.Adapter.Json.JsonUtils.ConvertToJsonString(quoted))!.SecurityRealm);
+		Assert.Null(Net.Adapter.Json.JsonUtils.FromString<RuntimeManifest>("""{"arguments":null}""")!.Arguments);
 		Assert.Null(Net.Adapter.Json.JsonUtils.FromString<RuntimeManifest>("""{"arguments":"--x"}""")!.SecurityRealm);
 	}
 
