@@ -112,6 +112,11 @@ namespace GalnoDex.Net.Adapter
             }
             catch (Exception ex)
             {
+                lock (ackCallbackAccessLock)
+                {
+                    successCallbacks.Remove(messageId);
+                }
+                RemoveErrorCallback(messageId);
                 var nack = new Ack(JsonUtils.ExceptionToAck(ex), this);
                 if (errorCallback != null)
                 {
@@ -189,7 +194,10 @@ namespace GalnoDex.Net.Adapter
                 {
                     stateDispatcher.InvokeAction(() => listener?.OnError(reason));
                 }
-                errorCallbacks.TryGetValue(correlationId, out callback);
+                lock (ackCallbackAccessLock)
+                {
+                    errorCallbacks.TryGetValue(correlationId, out callback);
+                }
                 RemoveErrorCallback(correlationId);
                 lock (ackCallbackAccessLock)
                 {

@@ -325,7 +325,7 @@ namespace GalnoDex.Net.Adapter
 
                 if (token != null && file != null && file.Length > 0 && token.Length > 0)
                 {
-                    StreamWriter outputFile = new StreamWriter(file);
+                    using StreamWriter outputFile = new StreamWriter(file);
                     outputFile.Write(token);
                     outputFile.Close();
                 }

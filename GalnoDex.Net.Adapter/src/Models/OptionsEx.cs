@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
@@ -14,7 +15,7 @@ namespace GalnoDex.Net.Adapter
         private static readonly object propertiesLock = new object();
 
         private static IDictionary<string, IDictionary<string, PropertyInfo>>
-            classProperties = new Dictionary<string, IDictionary<string, PropertyInfo>>();
+            classProperties = new ConcurrentDictionary<string, IDictionary<string, PropertyInfo>>();
 
         /// <summary>Gets the collection of unknown properties deserialized from incoming JSON.</summary>
         [JsonExtensionData]
@@ -46,7 +47,6 @@ namespace GalnoDex.Net.Adapter
                     {
                         IDictionary<string, PropertyInfo> properties =
                             new Dictionary<string, PropertyInfo>();
-                        classProperties.Add(key, properties);
 
                         foreach (var prop in type.GetProperties())
                         {
@@ -60,6 +60,7 @@ namespace GalnoDex.Net.Adapter
                                 }
                             }
                         }
+                        classProperties.Add(key, properties);
                     }
                 }
             }
