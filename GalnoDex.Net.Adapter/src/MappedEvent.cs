@@ -97,12 +97,12 @@ namespace GalnoDex.Net.Adapter
 
         private void DesktopConnection_Connected(object? sender, EventArgs e)
         {
-            Subscribe();
+            SubscribeIfNeeded();
         }
 
         private void DesktopConnection_Disconnected(object? sender, EventArgs e)
         {
-            _subscribed = false;
+            Unsubscribe();
         }
 
         #region IDisposable Support

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using GalnoDex.Net.Adapter;
+using GalnoDex.Net.Adapter.Channels;
 
 namespace GalnoDex.Tests;
 
@@ -28,6 +29,25 @@ public class RuntimeConnectionTests : IDisposable
 		await runtime.DisconnectAsync().Within();
 		await disconnected.Task.Within();
 		Assert.False(runtime.IsConnected);
+	}
+
+	[Fact]
+	public async Task ReconnectsAndHearsOfNewChannelsAgain()
+	{
+		var runtime = RuntimeFactory.Instance.GetRuntimeInstance(StandIn.KnownPort(standIn.Port, "l1-again"));
+		var disconnections = 0;
+		runtime.Disconnected += (_, _) => Interlocked.Increment(ref disconnections);
+		await runtime.ConnectAsync().Within();
+		_ = runtime.GetService<IChannels>().CreateClient(new ChannelConnectOptions("before") { Wait = true }).ConnectAsync();
+		await runtime.DisconnectAsync().Within();
+
+		await runtime.ConnectAsync().Within();
+		var waiting = runtime.GetService<IChannels>().CreateClient(new ChannelConnectOptions("after") { Wait = true }).ConnectAsync();
+		await (await standIn.ConnectAsync("l1-provider")).GetService<IChannels>().CreateProvider("after").OpenAsync().Within();
+		await waiting.Within();
+		await runtime.DisconnectAsync().Within();
+		await Task.Delay(500);
+		Assert.Equal(2, disconnections);
 	}
 
 	[Fact]

@@ -166,7 +166,7 @@ namespace GalnoDex.Net.Adapter
 
         internal void StartConnection(RuntimeOptions? options)
         {
-            runtimeConnectionMaintainer = adapterFactory.CreateInstance<IRuntimeConnectionMaintainer>(adapterFactory,
+            runtimeConnectionMaintainer ??= adapterFactory.CreateInstance<IRuntimeConnectionMaintainer>(adapterFactory,
                 connectionStateManager,
                 new Action(delegate
                 {
@@ -191,7 +191,7 @@ namespace GalnoDex.Net.Adapter
 
         private void openWebSocket()
         {
-            websocket = adapterFactory.GetOrCreateInstance<IWebSocket>($"ws://{Host}:{Port}/", null);
+            websocket = adapterFactory.CreateInstance<IWebSocket>($"ws://{Host}:{Port}/", null);
             apiMessaging.SetSocket(websocket);
 
             websocket.Opened += websocketOpened;
