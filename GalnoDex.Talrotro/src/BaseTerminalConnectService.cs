@@ -147,6 +147,8 @@ internal abstract class BaseTerminalConnectService : ITerminalConnectService, ID
                 connectionStateSubscription.Dispose();
                 subscriptions.Remove(CONNECTION_STATE_SUBS_ID);
             }
+            graphQlClient.Dispose();
+            graphQlClient = null;
             throw;
         }
     }

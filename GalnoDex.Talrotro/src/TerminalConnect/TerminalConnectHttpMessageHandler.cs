@@ -44,6 +44,7 @@ internal class TerminalConnectHttpMessageHandler : DelegatingHandler
             var newToken = await GetBearerToken();
             var clone = await CloneHttpRequestMessage(request);
             clone.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", newToken);
+            response.Dispose();
             response = await base.SendAsync(clone, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
