@@ -196,11 +196,10 @@ namespace GalnoDex.Net.Adapter
                 }
                 lock (ackCallbackAccessLock)
                 {
-                    errorCallbacks.TryGetValue(correlationId, out callback);
-                }
-                RemoveErrorCallback(correlationId);
-                lock (ackCallbackAccessLock)
-                {
+                    if (errorCallbacks.TryGetValue(correlationId, out callback))
+                    {
+                        errorCallbacks.Remove(correlationId);
+                    }
                     successCallbacks.Remove(correlationId);
                 }
             }

@@ -327,7 +327,6 @@ namespace GalnoDex.Net.Adapter
                 {
                     using StreamWriter outputFile = new StreamWriter(file);
                     outputFile.Write(token);
-                    outputFile.Close();
                 }
             }
             RequestAuthorization();
