@@ -113,7 +113,7 @@ internal class RuntimeManifest
 			return this.Arguments;
 		}
 
-		return "--security-realm=" + (this.SecurityRealm.Contains(' ') ? "\"" + this.SecurityRealm + "\"" : this.SecurityRealm) + " " + this.Arguments;
+		return "--security-realm=" + (Regex.IsMatch(this.SecurityRealm, "^[\\w-]*$") ? this.SecurityRealm : "\"" + this.SecurityRealm + "\"") + " " + this.Arguments;
 	}
 
 	// Do not use these default outside of the Manifest accessors.
